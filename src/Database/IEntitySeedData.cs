@@ -1,0 +1,15 @@
+/*
+ * Contract that returns seed rows for an entity, given its context and entity builder.
+ */
+using Microsoft.EntityFrameworkCore.Metadata.Builders;
+using Microsoft.EntityFrameworkCore;
+
+namespace VisionFramework.Core.Database;
+
+/// <summary>
+/// 描述实体种子数据
+/// </summary>
+public interface IEntitySeedData
+{
+    object[] HasData(DbContext dbContext, EntityTypeBuilder entityBuilder);
+}

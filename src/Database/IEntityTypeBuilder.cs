@@ -1,0 +1,15 @@
+/*
+ * Contract for configuring one entity type in OnModelCreating, given its builder and the context.
+ */
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata.Builders;
+
+namespace VisionFramework.Core.Database;
+
+/// <summary>
+/// 描述实体如何在 OnModelCreating 中完成配置
+/// </summary>
+public interface IEntityTypeBuilder
+{
+    void Configure(EntityTypeBuilder entityBuilder, DbContext dbContext);
+}

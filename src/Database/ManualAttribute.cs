@@ -1,0 +1,12 @@
+using System;
+
+namespace VisionFramework.Core.Database;
+
+/// <summary>
+/// 手动配置特性
+/// </summary>
+[AttributeUsage(AttributeTargets.Class)]
+public class ManualAttribute : Attribute
+{
+    public ManualAttribute() { }
+}
