@@ -129,7 +129,7 @@ internal static class AppDbContextBuilder
                     // 配置实体类型构建器
                     ConfigureEntityTypeBuilder(entityBuilder, entityType, dbContext);
                 }
-                catch (Exception)
+                catch (System.Exception)
                 {
                 }
             }

@@ -358,7 +358,7 @@ namespace VisionFramework.Core.Database
 
                 _dbContext.Database.SetConnectionString(connectionString);
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 throw new InvalidOperationException("数据库切换失败: " + ex.Message, ex);
             }

@@ -1,6 +1,8 @@
 using System.Reflection;
 using Microsoft.AspNetCore.Cors.Infrastructure;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Configuration;
 using System.Net.Http;
 using System.Net;
@@ -105,6 +107,29 @@ public static class ServiceCollectionExtensions
             }
         }
         
+        return services;
+    }
+
+    /// <summary>
+    /// 注册数据库上下文与定位器的映射关系
+    /// </summary>
+    /// <typeparam name="TDbContext">数据库上下文</typeparam>
+    /// <typeparam name="TDbContextLocator">数据库上下文定位器</typeparam>
+    /// <param name="services"></param>
+    /// <returns></returns>
+    public static IServiceCollection RegisterDbContext<TDbContext, TDbContextLocator>(this IServiceCollection services)
+        where TDbContext : DbContext
+        where TDbContextLocator : class, IDbContextLocator
+    {
+        Penetrates.RegisterDbContextDescriptor(typeof(TDbContextLocator), typeof(TDbContext));
+
+        // 仓储通过定位器从当前作用域解析数据库上下文
+        services.TryAddScoped<Func<Type, IScoped?, DbContext>>(serviceProvider => (dbContextLocator, _) =>
+        {
+            Penetrates.CheckDbContextLocator(dbContextLocator, out var dbContextType);
+            return (DbContext)serviceProvider.GetRequiredService(dbContextType);
+        });
+
         return services;
     }
 

@@ -1,0 +1,8 @@
+namespace VisionFramework.Core.DependencyInjection;
+
+/// <summary>
+/// 瞬时服务注册依赖
+/// </summary>
+public interface ITransient
+{
+}
