@@ -13,3 +13,12 @@ public interface IEntitySeedData
 {
     object[] HasData(DbContext dbContext, EntityTypeBuilder entityBuilder);
 }
+
+/// <summary>
+/// 描述指定实体的种子数据
+/// </summary>
+/// <typeparam name="TEntity">实体类型</typeparam>
+public interface IEntitySeedData<TEntity> : IEntitySeedData, IPrivateModelBuilder
+    where TEntity : class
+{
+}
