@@ -334,11 +334,11 @@ namespace VisionFramework.Core.Database
         /// <summary>
         /// 查询（排序）并转换为分页数据
         /// </summary>
-        public async Task<PagedList<TEntity>> ToPagedListAsync<TKey>(Expression<Func<TEntity, bool>> predicate, int pageIndex, int pageSize, Expression<Func<TEntity, TKey>> orderBy, bool isDesc = false)
+        public async Task<PagedList<TEntity>> ToPagedListAsync<TKey>(Expression<Func<TEntity, bool>> predicate, int pageIndex, int pageSize, Expression<Func<TEntity, TKey>> orderBy, bool ascending = true)
         {
             var query = _dbSet.Where(predicate);
 
-            if (isDesc)
+            if (!ascending)
                 query = query.OrderByDescending(orderBy);
             else
                 query = query.OrderBy(orderBy);

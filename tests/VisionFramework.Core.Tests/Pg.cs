@@ -5,6 +5,9 @@ using VisionFramework.Core.Database;
 using VisionFramework.Core.Database.PostgreSql;
 using VisionFramework.Core.Extensions;
 
+// 测试共用 App 的静态状态（ServiceProvider、AppStartups），按顺序运行
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace VisionFramework.Core.Tests;
 
 /// <summary>
