@@ -34,17 +34,7 @@ public static class ServiceCollectionExtensions
         // 添加依赖注入
         {
             // 查找所有类型
-            var implType = AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => {
-                try {
-                    return a.GetTypes();
-                } catch (ReflectionTypeLoadException ex) {
-                    Console.WriteLine($"跳过程序集 {a.FullName}，原因: {ex.Message}");
-                    return Array.Empty<Type>();
-                } catch (System.Exception ex) {
-                    Console.WriteLine($"跳过程序集 {a.FullName}，原因: {ex.Message}");
-                    return Array.Empty<Type>();
-                }
-            }).Where(t => t.IsClass && !t.IsAbstract && !t.IsGenericTypeDefinition);
+            var implType = App.EffectiveTypes.Where(t => t.IsClass && !t.IsAbstract && !t.IsGenericTypeDefinition);
 
             // 遍历所有实现了Scoped接口的类型
             foreach (var implementationType in implType)

@@ -1,5 +1,3 @@
-using System.Reflection;
-
 namespace VisionFramework.Core.ServiceLocator;
 
 /// <summary>
@@ -17,8 +15,9 @@ public static class App
             {
                 return assembly.GetTypes();
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
+                Console.WriteLine($"跳过程序集 {assembly.FullName}，原因: {ex.Message}");
                 return Array.Empty<Type>();
             }
         }).ToList();
