@@ -186,12 +186,11 @@ public static class Query
     /// <summary>An update: operators applied to a copy, or a whole replacement that keeps the _id.</summary>
     public static BsonDocument Apply(BsonDocument document, BsonDocument update)
     {
-        var result = document.DeepClone().AsBsonDocument;
         if (!update.GetElement(0).Name.StartsWith('$'))
         {
-            result = new BsonDocument("_id", document["_id"]).Merge(update.DeepClone().AsBsonDocument, overwriteExistingElements: false);
-            return result;
+            return new BsonDocument("_id", document["_id"]).Merge(update.DeepClone().AsBsonDocument, overwriteExistingElements: false);
         }
+        var result = document.DeepClone().AsBsonDocument;
         foreach (var (name, fields) in update.Select(e => (e.Name, e.Value.AsBsonDocument)))
         {
             foreach (var field in fields)
