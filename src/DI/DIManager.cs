@@ -24,8 +24,8 @@ public static class DIManager
             //移除接口前缀 I
             string typeName = type.Name.Substring(1);
 
-            // 定义Linq查询条件，查找对应的实现类型
-            var myType = typesImpl.FirstOrDefault(w => w.Name.Contains(typeName));
+            // 定义Linq查询条件，查找对应的实现类型：名称与接口去掉前缀后相同的类型优先，其次为名称包含它的类型
+            var myType = typesImpl.FirstOrDefault(w => w.Name == typeName) ?? typesImpl.FirstOrDefault(w => w.Name.Contains(typeName));
             //注册依赖注入关系
             if (myType != null)
             {
@@ -48,7 +48,12 @@ public static class DIManager
             typeAdapterConfig.Scan(assemblies);
         }
         typeAdapterConfig.Default.NameMatchingStrategy(NameMatchingStrategy.Flexible).PreserveReference(true);
-        typeAdapterConfig.Default.NameMatchingStrategy(NameMatchingStrategy.IgnoreCase).PreserveReference(true);
+        // 在 Flexible 的基础上再忽略大小写，而不是以 IgnoreCase 取代 Flexible
+        typeAdapterConfig.Default.NameMatchingStrategy(new NameMatchingStrategy
+        {
+            SourceMemberNameConverter = name => NameMatchingStrategy.IgnoreCase.SourceMemberNameConverter(NameMatchingStrategy.Flexible.SourceMemberNameConverter(name)),
+            DestinationMemberNameConverter = name => NameMatchingStrategy.IgnoreCase.DestinationMemberNameConverter(NameMatchingStrategy.Flexible.DestinationMemberNameConverter(name))
+        }).PreserveReference(true);
 
         services.AddSingleton(typeAdapterConfig);
         services.AddScoped<IMapper, ServiceMapper>();

@@ -129,8 +129,9 @@ internal static class AppDbContextBuilder
                     // 配置实体类型构建器
                     ConfigureEntityTypeBuilder(entityBuilder, entityType, dbContext);
                 }
-                catch (System.Exception)
+                catch (System.Exception ex)
                 {
+                    throw new InvalidOperationException($"配置实体 {entityType.FullName} 失败: {ex.Message}", ex);
                 }
             }
 

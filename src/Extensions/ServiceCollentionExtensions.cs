@@ -131,8 +131,7 @@ public static class ServiceCollectionExtensions
     public static IServiceCollection AddDbContextLocatorMapping(this IServiceCollection services)
     {
         // 查找所有继承自AppDbContext的类
-        var dbContextTypes = AppDomain.CurrentDomain.GetAssemblies()
-            .SelectMany(a => a.GetTypes())
+        var dbContextTypes = App.EffectiveTypes
             .Where(t => t.IsClass && !t.IsAbstract && !t.IsGenericTypeDefinition &&
                        t.BaseType != null && t.BaseType.IsGenericType &&
                        t.BaseType.GetGenericTypeDefinition() == typeof(AppDbContext<,>))
@@ -281,6 +280,8 @@ public static class ServiceCollectionExtensions
                     Console.WriteLine($"注意: 这个错误通常是因为在AppStartup中尝试使用依赖注入，但此时DI容器还没有完全配置好。");
                     Console.WriteLine($"建议: 在AppStartup中只注册服务，不要尝试解析服务。");
                 }
+
+                throw;
             }
         }
 

@@ -68,6 +68,21 @@ public static class ModelFunctions
     public static string Lower(string text) => throw new NotSupportedException();
 }
 
+public class BrokenLocator : IDbContextLocator { }
+
+public class BrokenThing : IEntity<BrokenLocator>
+{
+    public int Id { get; set; }
+}
+
+public class BrokenThingTypeBuilder : IEntityTypeBuilder<BrokenThing>
+{
+    public void Configure(Microsoft.EntityFrameworkCore.Metadata.Builders.EntityTypeBuilder entityBuilder, DbContext dbContext) =>
+        throw new NotSupportedException("broken type builder");
+}
+
+public class BrokenDbContext(DbContextOptions<BrokenDbContext> options) : AppDbContext<BrokenDbContext, BrokenLocator>(options);
+
 public class ModelDbContext(DbContextOptions<ModelDbContext> options) : AppDbContext<ModelDbContext, ModelLocator>(options);
 
 public class SqliteModelDbContext(DbContextOptions<SqliteModelDbContext> options) : AppDbContext<SqliteModelDbContext, SqliteLocator>(options);
@@ -75,7 +90,7 @@ public class SqliteModelDbContext(DbContextOptions<SqliteModelDbContext> options
 public class ModelBuildingTests
 {
     [Fact]
-    public void Model_TakesItsLocatorsEntities_KeylessNotMapped_NoManual_AndItsOwnInterceptor()
+    public void Model_TakesItsLocatorsEntities_KeylessNotMapped_NoManual_ItsOwnInterceptor_AndReportsAFailingBuilder()
     {
         using var provider = Pg.Services<ModelDbContext, ModelLocator>("vf_model_rules");
         using var scope = provider.CreateScope();
@@ -92,6 +107,10 @@ public class ModelBuildingTests
         var otherModel = repoScope.ServiceProvider.GetRequiredService<RepoDbContext>().Model;
         Assert.Null(otherModel["intercepted"]);
         Assert.Null(otherModel.FindEntityType(typeof(City)));
+
+        var broken = new DbContextOptionsBuilder<BrokenDbContext>().UseSqlite("Data Source=:memory:").Options;
+        var error = Assert.Throws<InvalidOperationException>(() => new BrokenDbContext(broken).Model);
+        Assert.IsType<NotSupportedException>(error.InnerException);
     }
 
     [Fact]

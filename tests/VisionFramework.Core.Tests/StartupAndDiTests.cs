@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Security;
+using System.Reflection;
+using System.Reflection.Emit;
 using Mapster;
 using MapsterMapper;
 using Microsoft.AspNetCore.Builder;
@@ -45,6 +47,8 @@ public class Clock : ITransient { }
 public class Counter : ISingleton { }
 public interface IFooStore { }
 public class SqlFooStore : IFooStore { }
+public class FooStoreSettings { }
+public class FooStore : IFooStore { }
 public class Source { public string UserName { get; set; } = ""; public int Age { get; set; } }
 public class Target { public string Username { get; set; } = ""; public int AGE { get; set; } }
 
@@ -106,6 +110,10 @@ public class StartupAndDiTests
         services.AssemblyResign(new[] { typeof(Greeter), typeof(SqlFooStore) }, new[] { typeof(IFooStore), typeof(IDisposable) });
         Assert.True(Has(typeof(IFooStore), typeof(SqlFooStore), ServiceLifetime.Scoped));
         Assert.DoesNotContain(services, d => d.ServiceType == typeof(IDisposable));
+
+        var resigned = new ServiceCollection();
+        resigned.AssemblyResign(new[] { typeof(FooStoreSettings), typeof(FooStore) }, new[] { typeof(IFooStore) });
+        Assert.Equal(typeof(FooStore), resigned.Single().ImplementationType);
     }
 
     [Fact]
@@ -118,8 +126,18 @@ public class StartupAndDiTests
     }
 
     [Fact]
-    public void DbContextLocatorMapping_ResolvesTheLocatorToItsContext()
+    public void DbContextLocatorMapping_ResolvesTheLocatorToItsContext_PastAnAssemblyThatFailsToLoad()
     {
+        // 已加载的程序集中有一个无法加载的类型（其基类所在的程序集不存在）
+        var missing = new PersistedAssemblyBuilder(new AssemblyName("Missing.Dependency"), typeof(object).Assembly);
+        var baseType = missing.DefineDynamicModule("Missing.Dependency").DefineType("Base", TypeAttributes.Public);
+        baseType.CreateType();
+        var broken = new PersistedAssemblyBuilder(new AssemblyName("Broken.Types"), typeof(object).Assembly);
+        broken.DefineDynamicModule("Broken.Types").DefineType("Derived", TypeAttributes.Public, baseType).CreateType();
+        using var image = new MemoryStream();
+        broken.Save(image);
+        Assembly.Load(image.ToArray());
+
         var services = new ServiceCollection().AddVisionFrameworkCore()
             .AddPostgreSqlDbContext<RepoDbContext, RepoLocator>(Pg.Connection("vf_unused"))
             .AddDbContextLocatorMapping();
