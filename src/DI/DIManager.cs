@@ -25,11 +25,11 @@ public static class DIManager
             string typeName = type.Name.Substring(1);
 
             // 定义Linq查询条件，查找对应的实现类型：名称与接口去掉前缀后相同的类型优先，其次为名称包含它的类型
-            var myType = typesImpl.FirstOrDefault(w => w.Name == typeName) ?? typesImpl.FirstOrDefault(w => w.Name.Contains(typeName));
+            var implementationType = typesImpl.FirstOrDefault(w => w.Name == typeName) ?? typesImpl.FirstOrDefault(w => w.Name.Contains(typeName));
             //注册依赖注入关系
-            if (myType != null)
+            if (implementationType != null)
             {
-                serviceCollection.AddScoped(type, myType);
+                serviceCollection.AddScoped(type, implementationType);
             }
         }
     }

@@ -307,9 +307,9 @@ internal static class AppDbContextBuilder
     /// <param name="dbContext">数据库上下文</param>
     private static void ConfigureEntityInterceptors(ModelBuilder modelBuilder, DbContextCorrelationType dbContextCorrelationType, DbContext dbContext)
     {
-        foreach (Type dataType in dbContextCorrelationType.EntityInterceptorTypes)
+        foreach (Type interceptorType in dbContextCorrelationType.EntityInterceptorTypes)
         {
-            (Activator.CreateInstance(dataType) as IEntityInterceptor)?.Configure(modelBuilder, dbContext);
+            (Activator.CreateInstance(interceptorType) as IEntityInterceptor)?.Configure(modelBuilder, dbContext);
         }
     }
 

@@ -34,10 +34,10 @@ public static class ServiceCollectionExtensions
         // 添加依赖注入
         {
             // 查找所有类型
-            var implType = App.EffectiveTypes.Where(t => t.IsClass && !t.IsAbstract && !t.IsGenericTypeDefinition);
+            var implementationTypes = App.EffectiveTypes.Where(t => t.IsClass && !t.IsAbstract && !t.IsGenericTypeDefinition);
 
             // 遍历所有实现了Scoped接口的类型
-            foreach (var implementationType in implType)
+            foreach (var implementationType in implementationTypes)
             {
                 if(implementationType.Namespace?.StartsWith("Vision") != true) continue;
 
@@ -260,12 +260,12 @@ public static class ServiceCollectionExtensions
         {
             try
             {
-                var startupEv = Activator.CreateInstance(startupType) as AppStartup.AppStartup;
-                if (startupEv != null)
+                var appStartup = Activator.CreateInstance(startupType) as AppStartup.AppStartup;
+                if (appStartup != null)
                 {
-                    App.AppStartups.Add(startupEv);
+                    App.AppStartups.Add(appStartup);
                     // 在注册服务之前执行ConfigureServices
-                    startupEv.ConfigureServices(services);
+                    appStartup.ConfigureServices(services);
                     Console.WriteLine($"成功配置AppStartup: {startupType.FullName}");
                 }
             }
@@ -291,10 +291,10 @@ public static class ServiceCollectionExtensions
     public static IServiceCollection AddStartups(this IServiceCollection services)
     {
         // 排序（从大到小）
-        var appStart = App.EffectiveTypes
+        var startupTypes = App.EffectiveTypes
             .Where(u => typeof(AppStartup.AppStartup).IsAssignableFrom(u) && u is { IsClass: true, IsAbstract: false, IsGenericType: false })
             .OrderByDescending(u => GetStartupOrder(u));
-        foreach (var startupType in appStart)
+        foreach (var startupType in startupTypes)
         {
             if (Activator.CreateInstance(startupType) is AppStartup.AppStartup appStartup)
             {
