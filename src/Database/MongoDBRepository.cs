@@ -34,8 +34,7 @@ public class MongoDBRepository<TEntity, TKey> : IMongoDBRepository<TEntity, TKey
     /// <param name="collectionName"></param>
     public MongoDBRepository(MongoDB.Driver.IMongoDatabase database, string collectionName = null)
     {
-        string collectionNameTemp = collectionName ?? typeof(TEntity).Name;
-        _collection = database.GetCollection<TEntity>(collectionNameTemp);
+        _collection = database.GetCollection<TEntity>(collectionName ?? typeof(TEntity).Name);
     }
 
     /// <summary>
@@ -289,11 +288,11 @@ public class MongoDBRepository<TEntity, TKey> : IMongoDBRepository<TEntity, TKey
     public List<TEntity> GetPagedList(Expression<Func<TEntity, bool>> predicate, int pageSize, int pageIndex, MongoDB.Driver.SortDefinition<TEntity> sort)
     {
         int skip = pageIndex * pageSize; // 跳过已处理的数据
-        var fin = _collection.Find(predicate)
+        return _collection.Find(predicate)
                .Sort(sort)
                .Skip(skip)
-               .Limit(pageSize);
-        return fin.ToList();
+               .Limit(pageSize)
+               .ToList();
     }
 
     /// <summary>

@@ -97,10 +97,9 @@ namespace VisionFramework.Core.Database
         /// </summary>
         public IQueryable<TEntity> AsQueryable(bool tracking = true)
         {
-            var dbSet = tracking
+            return tracking
                 ? _dbSet.AsQueryable()
                 : _dbSet.AsNoTracking();
-            return dbSet;
         }
         /// <summary>
         /// 插入实体
@@ -274,8 +273,7 @@ namespace VisionFramework.Core.Database
         /// </summary>
         public EntityState EntityEntryState(TEntity entity)
         {
-            var stateTracker = _dbContext.Entry(entity);
-            return stateTracker.State;
+            return _dbContext.Entry(entity).State;
         }
 
         /// <summary>
@@ -305,8 +303,7 @@ namespace VisionFramework.Core.Database
         /// </summary>
         public void ChangeEntityState(TEntity entity, EntityState entityState)
         {
-            var entry = _dbContext.Entry(entity);
-            entry.State = entityState;
+            _dbContext.Entry(entity).State = entityState;
         }
 
         /// <summary>

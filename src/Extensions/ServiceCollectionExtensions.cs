@@ -319,8 +319,7 @@ public static class ServiceCollectionExtensions
     
     private static int GetStartupOrder(Type type)
     {
-        var attribute = type.GetCustomAttribute<StartupOrderAttribute>();
-        return attribute?.Order ?? 0;
+        return type.GetCustomAttribute<StartupOrderAttribute>()?.Order ?? 0;
     }
     
     /// <summary>
