@@ -6,7 +6,7 @@ using System.Collections.Generic;
 namespace VisionFramework.Core.Database;
 
 /// <summary>
-/// PagedList 分页结果（建议放在你的公共项目目录中）
+/// PagedList 分页结果
 /// </summary>
 public class PagedList<TEntity>
 {

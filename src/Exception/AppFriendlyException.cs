@@ -54,7 +54,7 @@ public abstract class AppFriendlyException : System.Exception
 }
 
 /// <summary>
-/// 支持 API 服务到处错误码中的错误码说明
+/// 支持 API 服务导出错误码中的错误码说明
 /// </summary>
 [AttributeUsage(AttributeTargets.Field, AllowMultiple = false)]
 public class ErrorCodeItemMetadataAttribute : Attribute

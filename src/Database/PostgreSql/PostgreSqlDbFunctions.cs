@@ -17,7 +17,7 @@ namespace VisionFramework.Core.Database.PostgreSql;
 /// 此类定义的方法仅用于 EF Core 的 LINQ 表达式转换，不能直接调用执行。
 /// 这些方法会被翻译成 SQL 函数在数据库中执行。
 /// <para>
-/// 使用前提：在 Program.cs 中调用 UseAllNetTopologySuite() 配置 PostGIS 支持
+/// 使用前提：在 Program.cs 中调用 UseNetTopologySuite() 配置 PostGIS 支持
 /// </para>
 /// </remarks>
 /// <example>
